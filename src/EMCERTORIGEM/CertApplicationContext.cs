@@ -20,6 +20,8 @@ namespace EMCERTORIGEM
         {
             Application.ApplicationExit += new EventHandler(this.OnApplicationExit);
             InitializeComponent();
+            this.TrayIcon.Visible = true;
+            this.TrayIcon.ShowBalloonTip(3000);
             // The view is created hidden and is shown only on double-click.
             FMainView = new MainView();
         }
@@ -59,7 +61,7 @@ namespace EMCERTORIGEM
 
         private void OnApplicationExit(object sender, EventArgs e)
         {
-
+            this.TrayIcon.Visible = false;
         }
 
         //Ao clicar duas vezes no ícone do tray
