@@ -17,6 +17,7 @@ namespace Security.Tests
 
         public RPSTests()
         {
+            // Sets up the test store before RPS first opens one, also in tests that use no certificate.
             Assert.NotNull(TestStore.Valid);
         }
 
