@@ -97,14 +97,16 @@ namespace DLLNFE
                 // it stands.
                 if (!certEncontrado)
                 {
-                    System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form() { TopMost = true }, "Certificado não localizado!", "Erro");
+                    using (System.Windows.Forms.Form owner = new System.Windows.Forms.Form() { TopMost = true })
+                        System.Windows.Forms.MessageBox.Show(owner, "Certificado não localizado!", "Erro");
                     resultMsg += ": Certificado não localizado";
                 }
                 
                 // The date string is local time and is parsed with the current culture.
                 if (DateTime.Parse(cert.GetExpirationDateString()) <= DateTime.Now)
                 {
-                    System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form() { TopMost = true }, "Certificado selecionado expirou!", "Certificado inválido");
+                    using (System.Windows.Forms.Form owner = new System.Windows.Forms.Form() { TopMost = true })
+                        System.Windows.Forms.MessageBox.Show(owner, "Certificado selecionado expirou!", "Certificado inválido");
                     resultMsg += ": Certificado selecionado expirou";
                     return resultMsg;
                 }
@@ -215,6 +217,10 @@ namespace DLLNFE
                 }
                 catch (Exception) { }
                 resultMsg = resultMsg + ":" + ex.Message;
+            }
+            finally
+            {
+                store.Close();
             }
             return resultMsg;
         }
