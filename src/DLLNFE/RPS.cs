@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -198,8 +197,6 @@ namespace DLLNFE
                 Exception inner = ex;
                 while (inner.InnerException != null)
                     inner = inner.InnerException;
-
-                StackTrace trace = new System.Diagnostics.StackTrace(inner, true);
 
                 string dirPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
